@@ -359,7 +359,6 @@ namespace ARKModule
 		{
             if (State == ApplicationState.Started)
             {
-                this.rcon?.Disconnect();
                 WriteLine("saveworld");
                 await Task.Delay(500);
                 WriteLine("doexit");
