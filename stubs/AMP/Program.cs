@@ -41,7 +41,7 @@ namespace AMP
 		public RunningTask CreateTask(string name, string description, bool isPrimary, bool isIndeterminate, bool isCancellable, Action onCancel, bool isHidden)
 		{
 			Console.WriteLine($"[Task] {name} {description}");
-			return new RunningTask { Name = name };
+			return new RunningTask();
 		}
 	}
 

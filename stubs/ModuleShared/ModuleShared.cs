@@ -104,7 +104,6 @@ namespace ModuleShared
 
 	public class RunningTask
 	{
-		public string Name;
 		public TaskState State;
 
 		public static RunningTask Success => new RunningTask { State = TaskState.Completed };

@@ -37,7 +37,7 @@ namespace steamcmdplugin
 		{
 			var id = this.CurrentApp.ID.ToString();
 			var source = Path.Combine(Environment.GetEnvironmentVariable("ARK_DEPOT") ?? "", id);
-			var task = new RunningTask { Name = $"Installing {name}" };
+			var task = new RunningTask();
 			this.Output($"Installing app {id} ({name}) from the depot");
 			if (!Directory.Exists(source))
 			{
