@@ -79,12 +79,12 @@ namespace AMP
 			while ((line = Console.ReadLine()) != null)
 			{
 				var words = line.Trim().Split(' ', 2);
-				var target = new object[] { application, api }.FirstOrDefault(o => o.GetType().GetMethod(words[0]) != null);
+				var call = new object[] { application, api }.Select(o => (Target: o, Method: o.GetType().GetMethod(words[0]))).FirstOrDefault(c => c.Method != null);
 				if (words[0] == "status")
 				{
 					Console.WriteLine($"State: {application.State}; players {users.Users.Count}/{users.MaxUsers}: {string.Join(", ", users.Users.Select(u => $"{u.SessionID}. {u.Name} ({u.Id})"))}");
 				}
-				else if (target == null)
+				else if (call.Method == null)
 				{
 					((IHasWriteableConsole)application).WriteLine(line);
 				}
@@ -92,8 +92,7 @@ namespace AMP
 				{
 					try
 					{
-						var method = target.GetType().GetMethod(words[0]);
-						Console.WriteLine(method.Invoke(target, method.GetParameters().Length == 0 ? null : words.Skip(1).ToArray()) ?? "Done");
+						Console.WriteLine(call.Method.Invoke(call.Target, call.Method.GetParameters().Length == 0 ? null : words.Skip(1).ToArray()) ?? "Done");
 					}
 					catch (Exception e)
 					{
