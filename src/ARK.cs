@@ -33,6 +33,7 @@ namespace ARKModule
 		private RunningTask CurrentTask;
 		private CancellationToken updateCancelToken;
 		private CancellationTokenSource tokenSource;
+		private CancellationTokenSource startupCancel;
 
 		public ARKApplication(ModuleMain module) : base(null)
 		{
@@ -175,7 +176,7 @@ namespace ARKModule
                 // Set up rcon for querying that the server is alive
                 IPAddress ipToBind = IPAddress.Parse(this.module.ARKConfig.Network.IPBinding).Equals(IPAddress.Any) ? IPAddress.Loopback : IPAddress.Parse(this.module.ARKConfig.Network.IPBinding);
 
-                CancellationTokenSource currentStartupCancel = new CancellationTokenSource();
+                CancellationTokenSource currentStartupCancel = this.startupCancel = new CancellationTokenSource();
 
                 await this.rcon.Connect(ipToBind, this.module.ARKConfig.Network.RCONPort, this.RandomRCONPassword, currentStartupCancel.Token);
                 await Task.Delay(500);
@@ -314,6 +315,7 @@ namespace ARKModule
 			}
 
             this.rcon?.Disconnect();
+            this.startupCancel?.Cancel();
 
             ApplicationProcess.Exited -= ApplicationProcess_Exited;
 
@@ -365,7 +367,7 @@ namespace ARKModule
 
                 this.State = andRestart ? ApplicationState.Restarting : ApplicationState.Stopping;
             }
-            else if (this.ApplicationProcess is null)
+            else if (this.ApplicationProcess is null || this.ApplicationProcess.HasExited)
             {
                 this.State = ApplicationState.Stopped;
             }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -192,10 +193,26 @@ namespace ARKModule.Tests
 			Assert.Empty(this.app.Users);
 			var sent = this.app.ConsoleEntries.Where(e => e.Source == "RCON").Select(e => e.Contents);
 			Assert.Equal(new[] { "saveworld", "doexit" }, sent);
+			this.app.Stop();
+			this.app.Restart();
+			Assert.Equal(ApplicationState.Stopped, this.app.State);
 
 			this.Start();
 			this.app.Kill();
 			WaitFor(() => this.app.State == ApplicationState.Stopped && this.app.ApplicationProcess.HasExited);
+		}
+
+		[Fact]
+		public void StopWhileRconStartsUpEndsTheStartup()
+		{
+			Assert.True(this.Load().Start().Status);
+			WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == 32331 && c.State == TcpState.Established));
+			Thread.Sleep(200);
+
+			this.app.Stop();
+
+			WaitFor(() => this.Output().Contains("[Debug] Cancelled RCON setup due to cancellation."));
+			Assert.Equal(ApplicationState.Stopped, this.app.State);
 		}
 
 		[Fact]
