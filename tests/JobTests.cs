@@ -15,6 +15,7 @@ namespace ARKModule.Tests
 	public class JobTests : IDisposable
 	{
 		private const int GamePort = 27777;
+		private const int RCONPort = 32331;
 		private readonly StringWriter output = new StringWriter();
 		private ARKApplication app;
 		private WebMethods api;
@@ -37,7 +38,7 @@ namespace ARKModule.Tests
 
 		private ARKApplication Load(string server = "")
 		{
-			File.WriteAllText("ARKConfigStore.json", $"{{\"Server\": {{\"RCONConnectDelay\": 1{server}}}, \"Network\": {{\"GamePort\": {GamePort}, \"RCONPort\": 32331}}}}");
+			File.WriteAllText("ARKConfigStore.json", $"{{\"Server\": {{\"RCONConnectDelay\": 1{server}}}, \"Network\": {{\"GamePort\": {GamePort}, \"RCONPort\": {RCONPort}}}}}");
 			this.app = (ARKApplication)AMP.Program.Load(out var api);
 			this.api = (WebMethods)api;
 			return this.app;
@@ -206,7 +207,7 @@ namespace ARKModule.Tests
 		public void StopWhileRconStartsUpEndsTheStartup()
 		{
 			Assert.True(this.Load().Start().Status);
-			WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == 32331 && c.State == TcpState.Established));
+			WaitFor(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Any(c => c.RemoteEndPoint.Port == RCONPort && c.State == TcpState.Established));
 			Thread.Sleep(200);
 
 			this.app.Stop();
