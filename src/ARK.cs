@@ -112,9 +112,9 @@ namespace ARKModule
         private string GenerateStartupArguments()
 		{
 			var arguments = module.ARKConfig.Sections
-				.Select<KeyValuePair<string, SettingSectionStore>, Dictionary<string, object>>(s => s.Value.GetTaggedValues())
+				.Select(s => s.Value.GetTaggedValues())
 				.SelectMany(kvp => kvp)
-				.Concat<KeyValuePair<string, object>>(module.ARKConfig.Server.CustomSettings.Select(kvp => new KeyValuePair<string, object>(kvp.Key, kvp.Value)))
+				.Concat(module.ARKConfig.Server.CustomSettings.Select(kvp => new KeyValuePair<string, object>(kvp.Key, kvp.Value)))
 				.Where(kvp => !string.IsNullOrWhiteSpace(kvp.Value.ToString()))
 				.Select(kvp => $"{kvp.Key}={kvp.Value}");
 
@@ -252,7 +252,7 @@ namespace ARKModule
 
         private void SetupProcess()
         {
-			string executablePath = Path.Combine(this.module.ARKConfig.Server.SteamCMDPath, $"{this.currentApp.ID.ToString()}", SRCDSAppPath[this.module.os]);
+			string executablePath = Path.Combine(this.module.ARKConfig.Server.SteamCMDPath, this.currentApp.ID.ToString(), SRCDSAppPath[this.module.os]);
 
 			var workingDirectory = Path.GetDirectoryName(executablePath);
 			var mapToStartup = this.module.ARKConfig.Server.MapName;
@@ -282,10 +282,10 @@ namespace ARKModule
 			if (module.ARKConfig.Server.EnableVivox)
 				startupArgumentsList.Add("-UseVivox");
 
-			startupArgumentsList.Add($"-servergamelog");
+			startupArgumentsList.Add("-servergamelog");
 
 			if(!string.IsNullOrWhiteSpace(module.ARKConfig.Server.CustomArgs))
-				startupArgumentsList.Add($"{module.ARKConfig.Server.CustomArgs}");
+				startupArgumentsList.Add(module.ARKConfig.Server.CustomArgs);
 
 			string startupArguments = string.Join(" ", startupArgumentsList);
 
