@@ -11,8 +11,8 @@ using Xunit;
 
 namespace ARKModule.Tests
 {
-	// Each job end to end: ModuleMain loaded by the start's own services from a JSON settings file, the stand-in server from the depot.
-	public class JobTests : IDisposable
+	// End to end: ModuleMain loaded by the start's own services from a JSON settings file, the stand-in server from the depot.
+	public class ModuleTests : IDisposable
 	{
 		private const int GamePort = 27777;
 		private const int RCONPort = 32331;
@@ -20,7 +20,7 @@ namespace ARKModule.Tests
 		private ARKApplication app;
 		private WebMethods api;
 
-		public JobTests()
+		public ModuleTests()
 		{
 			Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
 			Environment.SetEnvironmentVariable("ARK_DEPOT", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../depot")));
